@@ -83,7 +83,7 @@ namespace Calrero.Core.Pipeline
         /// <summary>
         /// Example: contour 2 of 4 given 0.5..0.75 makes a stage halfway report 0.625 overall.
         /// </summary>
-        internal static void SetRange(double start, double end, int contour, int contourCount)
+        internal static void SetRange(double start, double end, int contour = 0, int contourCount = 0)
         {
             _rangeStart = start;
             _rangeEnd = end;
@@ -92,7 +92,7 @@ namespace Calrero.Core.Pipeline
         }
 
         /// <summary>Report progress through the current stage; <paramref name="localFraction"/> is 0..1 within it.</summary>
-        internal static void Report(string stage, double localFraction)
+        internal static void Report(string stage, double localFraction = 0)
         {
             // Out-of-range fractions are clamped to 0..1 so the overall fraction stays inside the
             // contour's slice.
