@@ -299,7 +299,7 @@ namespace Calrero
                 bool cancelled = false;
                 try
                 {
-                    res = ArcLineFitter.Fit(pts2, opt, FitStage.Preview, token,
+                    res = ArcLineFitter.Fit(pts2, opt, FitStage.Full, token,
                         p => PostProgress(gen, p));
                 }
                 catch (OperationCanceledException) { cancelled = true; }
@@ -472,9 +472,9 @@ namespace Calrero
                 {
                     if (fc.NearestSegment[k] != segment) continue;
                     var st = fc.Status[k];
-                    // Only Ok and Excluded points count toward the worst point; other statuses are
-                    // left out of the search.
-                    if (st != PointStatus.Ok && st != PointStatus.Excluded) continue;
+                    // Only Fitted and OverTolerance points count toward the worst point, as they do
+                    // toward the segment's MaxDeviation.
+                    if (st != PointStatus.Fitted && st != PointStatus.OverTolerance) continue;
                     double d = fc.Deviation[k];
                     if (d > worst) { worst = d; worstK = k; }
                 }
@@ -538,7 +538,7 @@ namespace Calrero
         {
             if (Result == null) yield break;
             foreach (var m in Result.Messages)
-                if (m.Severity != MessageSeverity.Note) yield return m.Severity + ": " + m.Text;
+                if (m.Severity != MessageSeverity.Info) yield return m.Severity + ": " + m.Text;
             for (int ci = 0; ci < Result.Curves.Count; ci++)
             {
                 var fc = Result.Curves[ci];
@@ -550,11 +550,11 @@ namespace Calrero
                     fc.WithinTolerance ? "within tolerance" : fc.PointsOverTolerance + " point(s) over tolerance",
                     fc.NoInflection ? "" : ", inflection allowed");
                 foreach (var m in fc.Messages)
-                    if (m.Severity != MessageSeverity.Note)
+                    if (m.Severity != MessageSeverity.Info)
                         yield return "  " + m.Severity + ": " + m.Text;
             }
             foreach (var m in Result.Messages)
-                if (m.Severity == MessageSeverity.Note)
+                if (m.Severity == MessageSeverity.Info)
                     yield return m.Text;
         }
 

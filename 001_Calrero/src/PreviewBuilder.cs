@@ -78,7 +78,7 @@ public static class PreviewBuilder
             var pt = s.Points[i];
             switch (st)
             {
-                case PointStatus.Hit:
+                case PointStatus.Fitted:
                 case PointStatus.OverTolerance:
                     double dev = res.InputDeviation[i];
                     // Deviation relative to tolerance: 1.0 means exactly at tolerance, for example
@@ -98,12 +98,11 @@ public static class PreviewBuilder
                         d.Whiskers[Palette.Bucket(norm)].Add(new Line(foot, foot + dir * disp.WhiskerScale));
                     }
                     break;
-                case PointStatus.Excluded:
-                case PointStatus.ExcludedOutlier:
+                case PointStatus.Unfitted:
                     d.Excluded.Add(pt); break;
                 case PointStatus.Outlier:
                 case PointStatus.Isolated:
-                case PointStatus.Lost:
+                case PointStatus.Unassigned:
                     d.Outliers.Add(pt); break;
             }
         }

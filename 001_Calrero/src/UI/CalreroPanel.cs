@@ -356,18 +356,18 @@ namespace Calrero.UI
                 _session?.CancelFit();
             };
             _btnApply.Click += delegate { _session?.Apply(); };
-            _btnClear.Click += delegate { _session?.ClearPreview(dropResult: true); };
+            _btnClear.Click += delegate { _session?.ClearPreview(true); };
             _btnLicense.Click += delegate { Licensing.LicenseDialog.Show(); };
             _btnDefaults.Click += delegate { RestoreDefaults(); };
             _btnSelectOver.Click += delegate
             {
-                Report(_session?.SelectPoints(st => st == PointStatus.AboveTolerance), "over tolerance");
+                Report(_session?.SelectPoints(st => st == PointStatus.OverTolerance), "over tolerance");
             };
             _btnSelectExcluded.Click += delegate
             {
                 // Everything that is neither fitted within tolerance nor over it counts as
                 // excluded or ignored.
-                Report(_session?.SelectPoints(st => st != PointStatus.Ok && st != PointStatus.AboveTolerance), "excluded or ignored");
+                Report(_session?.SelectPoints(st => st != PointStatus.Fitted && st != PointStatus.OverTolerance), "excluded or ignored");
             };
 
             // Fitting options
@@ -565,10 +565,10 @@ namespace Calrero.UI
             // highlight in the session.
             if (r < 0 || r >= _rows.Count)
             {
-                _session.SetSelection(-1, -1, focusView: true);
+                _session.SetSelection(-1, -1, true);
                 return;
             }
-            _session.SetSelection(_rows[r].CurveIndex, _rows[r].SegmentIndex, focusView: true);
+            _session.SetSelection(_rows[r].CurveIndex, _rows[r].SegmentIndex, true);
         }
 
         private void ZoomToSelected()
@@ -779,9 +779,9 @@ namespace Calrero.UI
             for (int i = 0; i < res.InputStatus.Length; i++)
             {
                 PointStatus s = res.InputStatus[i];
-                // Only Ok and AboveTolerance points feed the statistics. Excluded and ignored
+                // Only Fitted and OverTolerance points feed the statistics. Excluded and ignored
                 // points would distort RMS and the percentile.
-                if (s == PointStatus.Ok || s == PointStatus.AboveTolerance)
+                if (s == PointStatus.Fitted || s == PointStatus.OverTolerance)
                 {
                     v.Add(res.InputDeviation[i]);
                 }
@@ -855,18 +855,18 @@ namespace Calrero.UI
             _txtMessages.Text = string.Join(Environment.NewLine, report);
 
             int inCurve = res.Count(PointStatus.InCurve);
-            int tooShort = res.Count(PointStatus.ExcludedTooShort);
-            int outlier = res.Count(PointStatus.IgnoredOutlier);
-            int isolated = res.Count(PointStatus.IgnoredSingle);
-            int unattached = res.Count(PointStatus.IgnoredUnattached);
-            int duplicate = res.Count(PointStatus.IgnoredDuplicate);
-            int over = res.Count(PointStatus.AboveTolerance);
+            int tooShort = res.Count(PointStatus.Unfitted);
+            int outlier = res.Count(PointStatus.Outlier);
+            int isolated = res.Count(PointStatus.Isolated);
+            int unattached = res.Count(PointStatus.Unassigned);
+            int duplicate = res.Count(PointStatus.Duplicate);
+            int over = res.Count(PointStatus.OverTolerance);
             _lblExcluded.Text = string.Format(inv,
                 "Over tolerance: {0}. Excluded from the guarantee: {2} in runs too short to fit. "
                 + "Ignored: {3} outliers (far from the chain), {4} isolated, {5} not attached to any contour, {6} duplicates.",
                 over, inCurve, tooShort, outlier, isolated, unattached, duplicate);
             _btnSelectOver.Enabled = over > 0;
-            // The excluded button covers every status other than Ok and AboveTolerance, matching
+            // The excluded button covers every status other than Fitted and OverTolerance, matching
             // its select predicate.
             _btnSelectExcluded.Enabled = inCurve + tooShort + outlier + isolated + unattached + duplicate > 0;
         }
