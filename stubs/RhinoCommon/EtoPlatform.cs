@@ -74,6 +74,11 @@ namespace Rhino.UI
             {
                 return value;
             }
+            // A control is visible and enabled until told otherwise, so PerformClick clicks it.
+            if (name == "get_Visible" || name == "get_Enabled")
+            {
+                return true;
+            }
             return DefaultOf(targetMethod.ReturnType);
         }
 

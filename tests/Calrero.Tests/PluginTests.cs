@@ -196,6 +196,221 @@ namespace Calrero.Tests
             Assert.Contains(calls, c => c.Method == "DrawDot" && ((string)c.Arguments[1]).StartsWith("max "));
             Assert.True(_doc.Views.ActiveView.LastBoundingBox.Contains(new Point3d(100, 50, 0)));
         }
+
+        [Fact]
+        public void Apply_AddsOnePolyCurvePerContour_OrTheExplodedSegments_OnLayerCalrero()
+        {
+            var s = SelectAndFit();
+            int before = _doc.Objects.Count;
+            Assert.Equal(1, s.Apply());
+            var added = _doc.Objects.Skip(before).Single();
+            var curve = Assert.IsType<PolyCurve>(added.Geometry);
+            Assert.True(curve.IsClosed);
+            Assert.Equal("Calrero", _doc.Layers[added.Attributes.LayerIndex].Name);
+            Assert.Equal("10", added.Attributes.GetUserString("calrero:tolerance_mm"));
+            Assert.Equal(s.Options.Tolerance.ToString(System.Globalization.CultureInfo.InvariantCulture), added.Attributes.GetUserString("calrero:tolerance_mm"));
+            Assert.Equal("yes", added.Attributes.GetUserString("calrero:withinTolerance"));
+            Assert.Equal(s.Points.Count.ToString(), added.Attributes.GetUserString("calrero:points"));
+            Assert.True(Assert.Single(_doc.UndoRecords).Ended);
+            Assert.False(s.HasResult);
+
+            s.OutputMode = OutputMode.Exploded;
+            FitAsWorker(s);
+            int segments = s.Result.Curves[0].Segments.Count;
+            Assert.Equal(segments, s.Apply());
+            Assert.Equal(before + 1 + segments, _doc.Objects.Count);
+            Assert.All(_doc.Objects.Skip(before + 1), o => Assert.IsNotType<PolyCurve>(o.Geometry));
+            Assert.Equal(0, s.Apply());
+        }
+
+        [Fact]
+        public void Panel_ShowsTheResult_AndItsButtonsAddClearAndSelect()
+        {
+            var far = AddPoints(new[] { new Point3d(500, 500, 0) }).Single();
+            RhinoApp.RunScript("CalreroPanel", false);
+            var panel = Panels.GetPanel<CalreroPanel>(_doc.RuntimeSerialNumber);
+            var s = SelectAndFit();
+
+            var rows = Field<List<SegmentRow>>(panel, "_rows");
+            Assert.Equal(s.Result.Curves[0].Segments.Count, rows.Count);
+            Assert.Equal(s.Result.Curves[0].Segments[0].MaxDeviation.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), rows[0].MaxDev);
+            var counts = Field<int[]>(Field<HistogramControl>(panel, "_hist"), "_counts");
+            Assert.Equal(s.Points.Count - 1, counts.Sum());
+            Assert.Contains("isolated point(s) ignored", Field<TextArea>(panel, "_txtMessages").Text);
+            Assert.Contains("1 isolated", Field<Label>(panel, "_lblExcluded").Text);
+            Assert.True(Field<Button>(panel, "_btnApply").Enabled);
+            Assert.False(Field<Button>(panel, "_btnSelectOver").Enabled);
+
+            Field<Button>(panel, "_btnSelectExcluded").PerformClick();
+            Assert.Equal(new[] { far }, _doc.Objects.GetSelectedObjects().Select(o => o.Id));
+            Assert.Contains("1 point object(s) excluded or ignored selected.", _out.ToString());
+
+            Field<Button>(panel, "_btnClear").PerformClick();
+            Assert.False(s.HasResult);
+            Assert.Empty(Field<List<SegmentRow>>(panel, "_rows"));
+            Assert.Null(Field<int[]>(Field<HistogramControl>(panel, "_hist"), "_counts"));
+
+            FitAsWorker(s);
+            int before = _doc.Objects.Count;
+            Field<Button>(panel, "_btnApply").PerformClick();
+            Assert.Equal(before + 1, _doc.Objects.Count);
+            Assert.False(Field<Button>(panel, "_btnApply").Enabled);
+        }
+
+        [Fact]
+        public void Panel_SavesOptionsAsTheyChange_KeepsThemForTheNextDocument_AndRestoresDefaults()
+        {
+            RhinoApp.RunScript("CalreroPanel", false);
+            var panel = Panels.GetPanel<CalreroPanel>(_doc.RuntimeSerialNumber);
+            var tol = Field<NumericStepper>(panel, "_numTol");
+            tol.Value = 0.5;
+            Raise(tol, "OnValueChanged");
+            var side = Field<DropDown>(panel, "_ddSide");
+            side.SelectedIndex = (int)SideRule.Strict;
+            Raise(side, "OnSelectedIndexChanged");
+            var comb = Field<CheckBox>(panel, "_chkComb");
+            comb.Checked = false;
+            Raise(comb, "OnCheckedChanged");
+            Assert.Equal(0.5, Session.Options.Tolerance);
+            Assert.False(Session.Display.ShowCurvatureComb);
+
+            RhinoDoc.Create(UnitSystem.Centimeters);
+            var next = Session;
+            Assert.Equal(0.5, next.Options.Tolerance);
+            Assert.Equal(SideRule.Strict, next.Options.SideRule);
+            Assert.False(next.Display.ShowCurvatureComb);
+            RhinoDoc.ActiveDoc.Close();
+            RhinoDoc.ActiveDoc = _doc;
+
+            Field<Button>(panel, "_btnDefaults").PerformClick();
+            Assert.Equal(new FitOptions().Tolerance, Session.Options.Tolerance);
+            Assert.Equal(new FitOptions().Tolerance, tol.Value);
+            Assert.True(Session.Display.ShowCurvatureComb);
+            Assert.Equal(new FitOptions().Tolerance, SettingsStore.LoadFitOptions().Tolerance);
+        }
+
+        /// <summary>
+        /// Runs the -Calrero option loop on typed lines. Each fit it starts stops at the licence
+        /// check; the session's Changed event then does the worker's part, as a licensed fit would.
+        /// </summary>
+        Result RunCommandLine(string typed)
+        {
+            var s = Session;
+            bool fitting = false;
+            s.Changed += (o, e) =>
+            {
+                if (fitting || !s.Status.StartsWith("No valid licence")) return;
+                fitting = true;
+                FitAsWorker(s);
+                fitting = false;
+            };
+            RhinoApp.SetInput(new StringReader(typed));
+            return (Result)typeof(CalreroCommand).GetMethod("RunCommandLine", Private).Invoke(null, new object[] { _doc, s });
+        }
+
+        [Fact]
+        public void CommandLine_ChangesOptionsRefitsAndAdds_OnEnter()
+        {
+            Assert.Equal(Result.Success, RunCommandLine("Tolerance 1\nMinRadius=5\nOutput Exploded\nCurvatureComb No\n\n"));
+            var s = Session;
+            Assert.Equal(1, s.Options.Tolerance);
+            Assert.Equal(5, s.Options.MinRadius);
+            Assert.False(s.Display.ShowCurvatureComb);
+            Assert.Equal(7, _doc.Objects.Count(o => o.Geometry is Curve));
+            Assert.Equal(1, SettingsStore.LoadFitOptions().Tolerance);
+            Assert.Equal(OutputMode.Exploded, SettingsStore.LoadOutputMode());
+            Assert.False(s.PreviewEnabled);
+        }
+
+        [Fact]
+        public void CommandLine_EndOfInputCancels_AndNothingIsAdded()
+        {
+            Assert.Equal(Result.Cancel, RunCommandLine("Tolerance 2\n"));
+            Assert.Contains("cancelled, nothing added", _out.ToString());
+            Assert.DoesNotContain(_doc.Objects, o => o.Geometry is Curve);
+            Assert.Equal(2, SettingsStore.LoadFitOptions().Tolerance);
+        }
+
+        [Fact]
+        public void DocumentUnits_AreConvertedToMillimetresForTheFit_AndBack()
+        {
+            var cm = RhinoDoc.Create(UnitSystem.Centimeters);
+            AddPoints(Shapes.RoundedRectangle().Select(p => new Point3d(p.X / 10, p.Y / 10, 3)));
+            Session.Options.Tolerance = 1;
+            Session.Options.MinRadius = 5;
+            var s = SelectAndFit();
+
+            Assert.Equal(10, s.ToMm);
+            Assert.All(s.Result.Curves[0].Segments.Where(g => g.Kind == SegmentKind.Arc), g => Assert.InRange(g.Radius, 19, 21));
+            Assert.Contains("max deviation 0.0", s.Summary());
+            Assert.EndsWith(" cm, within tolerance", s.Summary().Substring(0, s.Summary().LastIndexOf(',')));
+            Assert.Equal(1, s.Apply());
+            var box = ((Curve)cm.Objects.Last().Geometry).GetBoundingBox(false);
+            Assert.InRange(box.Max.X - box.Min.X, 19.9, 20.1);
+            Assert.Equal(3, box.Min.Z, 6);
+        }
+
+        [Fact]
+        public void BestFitPlane_FitsTiltedPointsInTheirOwnPlane()
+        {
+            _doc.Objects.UnselectAll();
+            double a = 30 * Math.PI / 180;
+            AddPoints(Shapes.RoundedRectangle().Select(p => new Point3d(p.X, p.Y * Math.Cos(a), 40 + p.Y * Math.Sin(a))));
+            var s = Session;
+            s.PlaneMode = PlaneMode.BestFit;
+            s.Options.Tolerance = 1;
+            s.Options.MinRadius = 5;
+            SelectAndFit();
+
+            Assert.StartsWith("Best-fit plane: tilt 30.00 deg", s.PlaneWarning);
+            var curve = Assert.Single(s.Result.Curves);
+            Assert.Equal(7, curve.Segments.Count);
+            Assert.True(curve.WithinTolerance);
+            foreach (var seg in s.Preview.Segments)
+            {
+                var end = seg.Geometry.PointAtEnd;
+                Assert.Equal(40 + end.Y * Math.Tan(a), end.Z, 1);
+            }
+        }
+
+        [Fact]
+        public void SelectingASegment_MarksItsWorstPoint_AsTheTableMaxColumn()
+        {
+            var s = SelectAndFit();
+            var curve = s.Result.Curves[0];
+            for (int k = 0; k < curve.Segments.Count; k++)
+            {
+                s.SetSelection(0, k);
+                Assert.Equal(curve.Segments[k].MaxDeviation, s.SelectedWorstMm, 9);
+                Assert.True(s.SelectedWorstPoint.IsValid);
+                Assert.Equal(s.SelectedWorstMm, s.SelectedWorstPoint.DistanceTo(s.SelectedWorstFoot), 6);
+            }
+            _doc.Views.Redraw();
+            Assert.Contains(_doc.Views.ActiveView.LastPipeline.Calls, c => c.Method == "DrawCurve" && (int)c.Arguments[2] == 7);
+            s.SetSelection(-1, -1);
+            Assert.False(s.SelectedWorstPoint.IsValid);
+        }
+
+        [Fact]
+        public void SelectPoints_TakesPointClouds_AndRefusesFewerThanThreePoints()
+        {
+            _doc.Objects.UnselectAll();
+            var circle = Enumerable.Range(0, 120).Select(i => new Point3d(30 * Math.Cos(i * Math.PI / 60), 30 * Math.Sin(i * Math.PI / 60), 0));
+            _doc.Objects.Select(_doc.Objects.AddPointCloud(new PointCloud(circle)));
+            var s = SelectAndFit();
+            Assert.Equal(1, s.SourceObjectCount);
+            Assert.All(s.SourceIds, id => Assert.Equal(Guid.Empty, id));
+            // a closed contour of one arc is a full circle
+            var arc = Assert.IsType<ArcCurve>(Assert.Single(s.Preview.Curves));
+            Assert.True(arc.IsClosed);
+            Assert.Equal(0, s.SelectPoints(st => true));
+
+            _doc.Objects.UnselectAll();
+            AddPoints(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0) });
+            Assert.Equal(Result.Failure, CalreroCommand.SelectPoints(_doc, s));
+            Assert.Contains("at least 3 points are required", _out.ToString());
+            Assert.False(s.HasResult);
+        }
     }
 
     [CollectionDefinition("Host", DisableParallelization = true)]
