@@ -23,13 +23,13 @@ namespace Rhino
         static readonly Queue<string> s_typed = new Queue<string>();
         static TextReader s_input;
 
+        // The stand-in has no keyboard, so nothing raises it.
+#pragma warning disable CS0067
         public static event EventHandler EscapeKeyPressed;
+#pragma warning restore CS0067
 
         /// <summary>Stand-in only: Result of the last command run by RunScript.</summary>
         public static Result LastCommandResult { get; private set; } = Result.Nothing;
-
-        /// <summary>Stand-in only: number of calls waiting for the UI thread (RhinoApp.Wait).</summary>
-        public static int PendingUiCallCount => s_uiQueue.Count;
 
         public static void WriteLine(string message)
         {
@@ -246,12 +246,6 @@ namespace Rhino
             {
                 ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
             }
-        }
-
-        /// <summary>Stand-in only: the user pressed Esc.</summary>
-        public static void RaiseEscapeKeyPressed()
-        {
-            EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
         }
     }
 }

@@ -163,21 +163,12 @@ namespace Rhino.Display
 
         public Plane ConstructionPlane() => _cplane;
 
-        public void SetConstructionPlane(Plane plane)
-        {
-            _cplane = plane;
-        }
-
-        /// <summary>Stand-in only: the box of the last ZoomBoundingBox call.</summary>
-        public BoundingBox LastZoomBoundingBox { get; private set; } = BoundingBox.Empty;
-
         public bool ZoomBoundingBox(BoundingBox box)
         {
             if (!box.IsValid)
             {
                 return false;
             }
-            LastZoomBoundingBox = box;
             return true;
         }
     }
@@ -198,9 +189,6 @@ namespace Rhino.Display
         /// <summary>Stand-in only: the box the conduits asked for in the last redraw.</summary>
         public BoundingBox LastBoundingBox { get; private set; } = BoundingBox.Empty;
 
-        /// <summary>Stand-in only: number of redraws so far.</summary>
-        public int RedrawCount { get; private set; }
-
         /// <summary>Asks every enabled conduit for its box, then lets it draw into a new recording pipeline.</summary>
         public void Redraw()
         {
@@ -218,7 +206,6 @@ namespace Rhino.Display
             }
             LastBoundingBox = bbox.BoundingBox;
             LastPipeline = pipeline;
-            RedrawCount++;
         }
     }
 }

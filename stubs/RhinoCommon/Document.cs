@@ -257,8 +257,6 @@ namespace Rhino.DocObjects
             return key != null && _userStrings.TryGetValue(key, out string value) ? value : null;
         }
 
-        public int UserStringCount => _userStrings.Count;
-
         public ObjectAttributes Duplicate()
         {
             var copy = new ObjectAttributes { LayerIndex = LayerIndex };

@@ -63,7 +63,6 @@ namespace Rhino.Geometry
 
         public double Length => System.Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
 
         /// <summary>Scales to length 1; false (and unchanged) for a zero or invalid vector.</summary>
         public bool Unitize()
@@ -196,12 +195,6 @@ namespace Rhino.Geometry
             s = d * XAxis;
             t = d * YAxis;
             return IsValid && testPoint.IsValid;
-        }
-
-        public Point3d ClosestPoint(Point3d testPoint)
-        {
-            ClosestParameter(testPoint, out double s, out double t);
-            return PointAt(s, t);
         }
 
         /// <summary>Signed distance along the normal.</summary>
@@ -354,7 +347,6 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
-        public double Circumference => 2 * System.Math.PI * System.Math.Abs(Radius);
         public bool IsValid => Plane.IsValid && Radius > 0 && RhinoMath.IsValidDouble(Radius);
 
         public Point3d PointAt(double t) => Plane.PointAt(Radius * System.Math.Cos(t), Radius * System.Math.Sin(t));
@@ -465,7 +457,6 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public double Length => From.DistanceTo(To);
-        public Vector3d Direction => To - From;
         public bool IsValid => From.IsValid && To.IsValid && From != To;
 
         /// <summary>t = 0 at From, 1 at To.</summary>
@@ -641,9 +632,6 @@ namespace Rhino.Geometry
 
         public Point3d[] GetPoints() => _points.ToArray();
 
-        /// <summary>One colour per point (Color.Empty where none was given).</summary>
-        public Color[] GetColors() => _colors.ToArray();
-
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(_points);
 
         public override GeometryBase Duplicate()
@@ -764,10 +752,6 @@ namespace Rhino.Geometry
     public class PolyCurve : Curve
     {
         readonly List<Curve> _segments = new List<Curve>();
-
-        public int SegmentCount => _segments.Count;
-
-        public Curve SegmentCurve(int index) => index >= 0 && index < _segments.Count ? _segments[index] : null;
 
         /// <summary>Adds the curve (not a copy) as the next segment.</summary>
         public bool Append(Curve curve)

@@ -367,8 +367,6 @@ namespace Rhino.Input.Custom
             return LastResult = GetResult.Object;
         }
 
-        public int ObjectCount => _objects.Length;
-
         public ObjRef Object(int index) => _objects[index];
 
         public ObjRef[] Objects() => (ObjRef[])_objects.Clone();

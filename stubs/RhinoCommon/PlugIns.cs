@@ -46,14 +46,6 @@ namespace Rhino
             }
         }
 
-        public bool ContainsKey(string key)
-        {
-            lock (_values)
-            {
-                return key != null && _values.ContainsKey(key);
-            }
-        }
-
         public double GetDouble(string key, double defaultValue) => Get(key, defaultValue);
         public void SetDouble(string key, double value) => Set(key, value);
         public int GetInteger(string key, int defaultValue) => Get(key, defaultValue);

@@ -251,35 +251,21 @@ namespace Rhino.UI
         }
     }
 
-    /// <summary>Records the progress meter's state instead of showing it.</summary>
+    /// <summary>The host shows a progress meter; the stand-in shows nothing.</summary>
     public static class StatusBar
     {
-        /// <summary>Stand-in only.</summary>
-        public static bool ProgressMeterVisible { get; private set; }
-
-        /// <summary>Stand-in only.</summary>
-        public static int ProgressMeterPosition { get; private set; }
-
-        /// <summary>Stand-in only.</summary>
-        public static string ProgressMeterLabel { get; private set; }
-
         public static int ShowProgressMeter(int lowerLimit, int upperLimit, string label, bool embedLabel, bool showPercentComplete)
         {
-            ProgressMeterVisible = true;
-            ProgressMeterPosition = lowerLimit;
-            ProgressMeterLabel = label;
             return 1;
         }
 
         public static int UpdateProgressMeter(int position, bool absolute)
         {
-            ProgressMeterPosition = absolute ? position : ProgressMeterPosition + position;
             return 1;
         }
 
         public static void HideProgressMeter()
         {
-            ProgressMeterVisible = false;
         }
     }
 }
