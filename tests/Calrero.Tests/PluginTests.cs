@@ -207,7 +207,6 @@ namespace Calrero.Tests
             var curve = Assert.IsType<PolyCurve>(added.Geometry);
             Assert.True(curve.IsClosed);
             Assert.Equal("Calrero", _doc.Layers[added.Attributes.LayerIndex].Name);
-            Assert.Equal("10", added.Attributes.GetUserString("calrero:tolerance_mm"));
             Assert.Equal(s.Options.Tolerance.ToString(System.Globalization.CultureInfo.InvariantCulture), added.Attributes.GetUserString("calrero:tolerance_mm"));
             Assert.Equal("yes", added.Attributes.GetUserString("calrero:withinTolerance"));
             Assert.Equal(s.Points.Count.ToString(), added.Attributes.GetUserString("calrero:points"));
