@@ -135,7 +135,7 @@ namespace Rhino
                 Console.Out.Write(prompt + ": ");
                 string line = s_input.ReadLine();
                 // A terminal echoes what is typed; lines from elsewhere are echoed here for the log.
-                Console.Out.WriteLine(ReferenceEquals(s_input, Console.In) ? "" : line ?? "");
+                Console.Out.WriteLine(ReferenceEquals(s_input, Console.In) && !Console.IsInputRedirected ? "" : line ?? "");
                 if (line == null)
                 {
                     return null;
