@@ -18,7 +18,6 @@ namespace Calrero.Core.Geometry
         public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.X - b.X, a.Y - b.Y);
         public static Vec2 operator -(Vec2 a) => new Vec2(-a.X, -a.Y);
         public static Vec2 operator *(Vec2 a, double k) => new Vec2(a.X * k, a.Y * k);
-        public static Vec2 operator *(double k, Vec2 a) => new Vec2(a.X * k, a.Y * k);
         public static Vec2 operator /(Vec2 a, double k) => new Vec2(a.X / k, a.Y / k);
 
         public double Length => Math.Sqrt(X * X + Y * Y);
