@@ -405,6 +405,7 @@ namespace Calrero
         /// returns false if cancelled or failed.</summary>
         public bool FitBlocking()
         {
+            var before = Result;
             StartFit();
             bool esc = false;
             // Separate from the session's own Escape handler; either may cancel, and the loop
@@ -420,9 +421,9 @@ namespace Calrero
                 }
             }
             finally { RhinoApp.EscapeKeyPressed -= h; }
-            // A previous Result survives a failed run, so success is decided by LastRunCancelled
-            // as well; an error alone leaves an older Result in place.
-            return Result != null && !LastRunCancelled;
+            // A previous Result survives a failed, refused or cancelled run, so success needs a
+            // new Result from this run.
+            return Result != null && Result != before && !LastRunCancelled;
         }
 
         private void HookEscape()

@@ -104,11 +104,15 @@ namespace Calrero.Tests
             pts.Add(pts[10]);                 // duplicate
             pts.Add(new Vec2(100, 2.5));      // beside the bottom edge, 2.5 off
             pts.Add(new Vec2(500, 500));      // far from everything
+            for (int i = 0; i < 6; i++) pts.Add(new Vec2(600 + i, 600));
+            pts.Add(new Vec2(615, 600));      // isolated, yet among the short stroke's nearest
             var res = ArcLineFitter.Fit(pts, new FitOptions { Tolerance = 0.5, MinRadius = 5 });
 
             Assert.Equal(PointStatus.Duplicate, res.InputStatus[n]);
             Assert.Equal(PointStatus.Outlier, res.InputStatus[n + 1]);
             Assert.Equal(PointStatus.Isolated, res.InputStatus[n + 2]);
+            Assert.Equal(PointStatus.Isolated, res.InputStatus[n + 9]);
+            Assert.DoesNotContain(res.Curves, c => c.PointOrder.Contains(n + 9));
             Assert.Contains(res.Messages, m => m.Code == "W_ISOLATED");
             Assert.Contains(res.Curves[0].Messages, m => m.Code == "I_OUTLIERS");
             Assert.True(res.WithinTolerance);

@@ -862,7 +862,7 @@ namespace Calrero.UI
             int duplicate = res.Count(PointStatus.Duplicate);
             int over = res.Count(PointStatus.OverTolerance);
             _lblExcluded.Text = string.Format(inv,
-                "Over tolerance: {0}. Excluded from the guarantee: {2} in runs too short to fit. "
+                "Over tolerance: {0}. Excluded from the guarantee: {1} on a contour not fitted, {2} in runs too short to fit. "
                 + "Ignored: {3} outliers (far from the chain), {4} isolated, {5} not attached to any contour, {6} duplicates.",
                 over, inCurve, tooShort, outlier, isolated, unattached, duplicate);
             _btnSelectOver.Enabled = over > 0;

@@ -459,7 +459,15 @@ namespace Calrero.Core.Pipeline
 
             // Refitted or merged runs may contain new arcs below the minimum radius, so the
             // small-arc pass runs again.
-            if (replanned) SharpenAll();
+            if (replanned)
+            {
+                SharpenAll();
+                // runs this pass left without segments: their points stay unfitted too
+                foreach (var run in runs)
+                    if (run.Segs == null || run.Segs.Length == 0)
+                        foreach (int li2 in run.Local) { excluded[li2] = true; unfitted[li2] = true; }
+                runs.RemoveAll(rr => rr.Segs == null || rr.Segs.Length == 0);
+            }
 
             if (sharpenedTotal > 0)
                 curve.Messages.Add(new FitMessage(MessageSeverity.Info, "I_MIN_RADIUS",
@@ -643,8 +651,9 @@ namespace Calrero.Core.Pipeline
                     curve.Segments.Add(fs);
                     segList.Add(run.Connector.Value);
                     // The joints on both sides of a connector are excluded from the joint-defect
-                    // check: the index before it is the corner, and this one is the connector
-                    // itself.
+                    // check: the index before it is the run's last segment, and this one is the
+                    // connector itself.
+                    corned.Add(segCount - 1);
                     corned.Add(segCount);
                     segCount++;
                 }

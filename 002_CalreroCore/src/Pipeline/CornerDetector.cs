@@ -251,8 +251,8 @@ namespace Calrero.Core.Pipeline
             else
             {
                 // Parallel tangents have no intersection, so the middle sample of the run stands
-                // in for the vertex.
-                ev.ApproxVertex = chain.Samples[chain.Idx((K + Kend) / 2)];
+                // in for the vertex; a run past the seam is unwrapped first.
+                ev.ApproxVertex = chain.Samples[chain.Idx((K + Kend + (Kend < K ? n : 0)) / 2)];
             }
 
             return ev;

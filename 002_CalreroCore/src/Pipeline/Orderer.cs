@@ -153,8 +153,9 @@ namespace Calrero.Core.Pipeline
             foreach (var e in edges)
             {
                 // Union returns false when both ends are already in one tree, so every edge kept
-                // joins two trees and the adjacency stays acyclic.
-                if (!dsu.Union(e.A, e.B)) continue;
+                // joins two trees and the adjacency stays acyclic. An isolated representative can
+                // still be another's neighbour; its edges are skipped so it joins no tree.
+                if (isolated[e.A] || isolated[e.B] || !dsu.Union(e.A, e.B)) continue;
                 adj[e.A].Add(e.B); adjW[e.A].Add(e.D);
                 adj[e.B].Add(e.A); adjW[e.B].Add(e.D);
             }

@@ -249,8 +249,10 @@ namespace Calrero.Core.Pipeline
         public void RemoveJoint(int j, bool mergedIsLine)
         {
             // j must be an interior joint for an open chain. Removing joint 0 or the last joint
-            // leaves the line flag of a span that no longer has both ends.
+            // leaves the line flag of a span that no longer has both ends. On a closed model the
+            // span before joint 0 is the last one.
             int n = J.Length;
+            int merged = Closed && j == 0 ? IsLine.Length - 1 : j - 1;
             var jj = new Vec2[n - 1];
             var th = new double[n - 1];
             var line = new bool[IsLine.Length - 1];
@@ -266,7 +268,7 @@ namespace Calrero.Core.Pipeline
                 if (i == j) continue;
                 // Span i-1 is the one that now runs from J_{j-1} to what used to
                 // be J_{j+1}; it is the one whose kind changes.
-                line[o] = i == j - 1 ? mergedIsLine : IsLine[i];
+                line[o] = i == merged ? mergedIsLine : IsLine[i];
                 o++;
             }
             J = jj;
