@@ -155,14 +155,14 @@ namespace Calrero.Core.Geometry
                     // equations but still counted by Cost.
                     if (len < 1e-12) continue;
                     // These are the partial derivatives of the residual len − Radius: towards the
-                    // centre coordinates (ux, uy) and the radius (dcx = −1).
+                    // centre coordinates (ux, uy) and the radius (ur = −1).
                     double ux = -q.X / len, uy = -q.Y / len;
-                    double dcx = -1.0;
+                    double ur = -1.0;
                     double e = len - Radius;
-                    n00 += ux * ux; n01 += ux * uy; n02 += ux * dcx;
-                    n11 += uy * uy; n12 += uy * dcx;
-                    n22 += dcx * dcx;
-                    g0 += ux * e; g1 += uy * e; g2 += dcx * e;
+                    n00 += ux * ux; n01 += ux * uy; n02 += ux * ur;
+                    n11 += uy * uy; n12 += uy * ur;
+                    n22 += ur * ur;
+                    g0 += ux * e; g1 += uy * e; g2 += ur * e;
                 }
 
                 bool accepted = false;

@@ -61,8 +61,7 @@ namespace Calrero.Core.Pipeline
 
             var distinct = new List<Vec2>(uniq.Length);
             foreach (int ui in uniq) distinct.Add(points[ui]);
-            double spacing = Preprocess.EstimateSpacing(distinct, out _);
-            result.EstimatedSpacing = spacing;
+            result.EstimatedSpacing = Preprocess.EstimateSpacing(distinct, out _);
             // The thinning step is a quarter of the tolerance but never less than 1. For example,
             // tol 2 gives 1, and tol 8 gives 2.
             double chainStep = Math.Max(tol / 4.0, 1.0);
@@ -346,9 +345,9 @@ namespace Calrero.Core.Pipeline
                         if (run.CornerAfter == null) continue;
                         // On a closed chain the last run's corner joins it to the first run. On an
                         // open chain the last run has no following run.
-                        int rowner = ri + 1 < runs.Count ? ri + 1 : (chain.Closed ? 0 : -1);
-                        if (rowner < 0) continue;
-                        var nextRun = runs[rowner];
+                        int nextIdx = ri + 1 < runs.Count ? ri + 1 : (chain.Closed ? 0 : -1);
+                        if (nextIdx < 0) continue;
+                        var nextRun = runs[nextIdx];
                         if (run.Segs.Length == 0 || nextRun.Segs.Length == 0) continue;
                         var ev = run.CornerAfter;
                         int zIdx = sharp.IndexOf(ev);
@@ -357,8 +356,7 @@ namespace Calrero.Core.Pipeline
                         if (absorbedZones.Contains(zIdx)) continue;
 
                         var evl = EvaluateCorner(run, nextRun, ev, zIdx, points, chain, zoneOf, isOutlier, opt, spacing);
-                        bool ok2 = Math.Min(evl.SharpDev, evl.FilletDev) <= tol;
-                        if (ok2) continue;
+                        if (Math.Min(evl.SharpDev, evl.FilletDev) <= tol) continue;
 
                         // Neither the sharp vertex nor the fillet fits. The zone points before
                         // the split rejoin this run, the rest the next one; both are refitted below.
@@ -414,9 +412,9 @@ namespace Calrero.Core.Pipeline
                 {
                     var run = runs[ri];
                     if (run.CornerAfter == null || run.Segs.Length == 0) continue;
-                    int rowner = ri + 1 < runs.Count ? ri + 1 : (chain.Closed ? 0 : -1);
-                    if (rowner < 0) continue;
-                    var nextRun = runs[rowner];
+                    int nextIdx = ri + 1 < runs.Count ? ri + 1 : (chain.Closed ? 0 : -1);
+                    if (nextIdx < 0) continue;
+                    var nextRun = runs[nextIdx];
                     if (nextRun.Segs.Length == 0) continue;
                     var evd = run.CornerAfter;
                     int zIdxd = sharp.IndexOf(evd);
@@ -451,7 +449,7 @@ namespace Calrero.Core.Pipeline
                     curve.Messages.Add(new FitMessage(MessageSeverity.Info, "I_CORNER_DROPPED",
                         "Corner at " + evd.ApproxVertex + ": the points fit a tangent-continuous curve without a corner; no corner was made."));
                     runs[ri] = merge;
-                    if (nextRun != run) runs.RemoveAt(rowner);
+                    if (nextRun != run) runs.RemoveAt(nextIdx);
                     replanned = true;
                     ri = -1;
                 }
@@ -490,9 +488,9 @@ namespace Calrero.Core.Pipeline
             {
                 var run = runs[ri];
                 if (run.CornerAfter == null) continue;
-                int rowner = ri + 1 < runs.Count ? ri + 1 : (chain.Closed ? 0 : -1);
-                if (rowner < 0) continue;
-                var nextRun = runs[rowner];
+                int nextIdx = ri + 1 < runs.Count ? ri + 1 : (chain.Closed ? 0 : -1);
+                if (nextIdx < 0) continue;
+                var nextRun = runs[nextIdx];
                 if (run.Segs.Length == 0 || nextRun.Segs.Length == 0) continue;
 
                 var ev = run.CornerAfter;
@@ -500,29 +498,29 @@ namespace Calrero.Core.Pipeline
                 var firstSeg = nextRun.Segs[0];
 
                 int zIdx = sharp.IndexOf(ev);
-                var ev2 = EvaluateCorner(run, nextRun, ev, zIdx, points, chain, zoneOf, isOutlier, opt, spacing);
-                double sharpDev = ev2.SharpDev;
+                var cornerEval = EvaluateCorner(run, nextRun, ev, zIdx, points, chain, zoneOf, isOutlier, opt, spacing);
+                double sharpDev = cornerEval.SharpDev;
                 double sharpMax = SharpRadius(opt, Math.Abs(ev.Turn));
 
-                bool sharpOk = ev2.SharpOk && sharpDev <= tol;
-                bool filletOk = ev2.FilletOk && ev2.FilletDev <= tol;
+                bool sharpOk = cornerEval.SharpOk && sharpDev <= tol;
+                bool filletOk = cornerEval.FilletOk && cornerEval.FilletDev <= tol;
                 string decision;
                 bool forced = false;      // sharp corner forced by the minimum radius
                 bool made = false;        // minimum-radius fillet fitted here
                 // The 1e-9 relative slack accepts a fillet whose radius equals the minimum radius.
-                bool filletGood = ev2.FilletOk && ev2.Fillet.Radius >= opt.MinRadius * (1.0 - 1e-9);
+                bool filletGood = cornerEval.FilletOk && cornerEval.Fillet.Radius >= opt.MinRadius * (1.0 - 1e-9);
                 bool turnBigEnough = Math.Abs(ev.Turn) >= opt.CornerAngleDeg * Math.PI / 180.0;
                 // The order sets priority. First is a fillet larger than SharpRadius that fits.
                 // Then a sharp corner that fits when the turn reaches CornerAngleDeg. Then any
                 // fillet that fits. Then whichever of sharp and fillet deviates less. Then an
                 // admissible fillet even if out of tolerance. Then a sharp corner forced by the
                 // minimum radius.
-                if (filletGood && filletOk && ev2.Fillet.Radius > sharpMax) decision = "fillet";      // needs no corner at all
+                if (filletGood && filletOk && cornerEval.Fillet.Radius > sharpMax) decision = "fillet";      // needs no corner at all
                 else if (turnBigEnough && sharpOk) decision = "sharp";
                 else if (filletGood && filletOk) decision = "fillet";
-                else if (turnBigEnough && filletGood && ev2.SharpOk && ev2.SharpDev <= ev2.FilletDev) decision = "sharp";
+                else if (turnBigEnough && filletGood && cornerEval.SharpOk && cornerEval.SharpDev <= cornerEval.FilletDev) decision = "sharp";
                 else if (filletGood) decision = "fillet";
-                else if (turnBigEnough && ev2.SharpOk)
+                else if (turnBigEnough && cornerEval.SharpOk)
                 { decision = "sharp"; forced = !sharpOk; }
                 else
                 {
@@ -531,75 +529,75 @@ namespace Calrero.Core.Pipeline
                     // Last resort: a fillet of exactly the minimum radius, accepted only if it
                     // stays local to the corner. Otherwise a sharp corner if the join succeeded,
                     // and if not, a straight connector.
-                    if (opt.MinRadius > 0 && CornerFillet.TryBuild(lastSeg, firstSeg, ev2.Pts, ev.ApproxVertex, opt.MinRadius, out filletTrim, out fillet, out filletTrimNext, out filletDevS)
+                    if (opt.MinRadius > 0 && CornerFillet.TryBuild(lastSeg, firstSeg, cornerEval.Pts, ev.ApproxVertex, opt.MinRadius, out filletTrim, out fillet, out filletTrimNext, out filletDevS)
                         && FilletIsLocal(lastSeg, firstSeg, filletTrim, filletTrimNext, ev, opt, spacing))
                     {
                         decision = "fillet";
                         made = true;
-                        ev2.LF = filletTrim; ev2.Fillet = fillet; ev2.FF = filletTrimNext;
-                        ev2.FilletDev = filletDevS; ev2.FilletOk = true;
+                        cornerEval.LF = filletTrim; cornerEval.Fillet = fillet; cornerEval.FF = filletTrimNext;
+                        cornerEval.FilletDev = filletDevS; cornerEval.FilletOk = true;
                     }
-                    else if (ev2.SharpOk) { decision = "sharp"; forced = !sharpOk; }
+                    else if (cornerEval.SharpOk) { decision = "sharp"; forced = !sharpOk; }
                     else decision = "connector";
                 }
                 if (Diagnostics.Enabled)
                     Diagnostics.Write(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "    corner at {0} turn {1:F1} rEst {2:F1}: {3} pts, sharp {4} dev {5:F3}, fillet {6} R {7:F2} dev {8:F3} -> {9}",
-                        ev.ApproxVertex, ev.TurnDeg, ev.EstimatedRadius, ev2.Pts.Count, ev2.SharpOk, ev2.SharpDev, ev2.FilletOk,
-                        ev2.FilletOk ? ev2.Fillet.Radius : 0, ev2.FilletDev, decision));
+                        ev.ApproxVertex, ev.TurnDeg, ev.EstimatedRadius, cornerEval.Pts.Count, cornerEval.SharpOk, cornerEval.SharpDev, cornerEval.FilletOk,
+                        cornerEval.FilletOk ? cornerEval.Fillet.Radius : 0, cornerEval.FilletDev, decision));
                 if (Diagnostics.Verbose)
                 {
-                    Diagnostics.Write("      last  " + lastSeg + " -> " + (decision == "sharp" ? ev2.LS : ev2.LF));
-                    Diagnostics.Write("      first " + firstSeg + " -> " + (decision == "sharp" ? ev2.FS : ev2.FF));
+                    Diagnostics.Write("      last  " + lastSeg + " -> " + (decision == "sharp" ? cornerEval.LS : cornerEval.LF));
+                    Diagnostics.Write("      first " + firstSeg + " -> " + (decision == "sharp" ? cornerEval.FS : cornerEval.FF));
                 }
 
                 if (decision == "sharp")
                 {
-                    run.Segs[run.Segs.Length - 1] = ev2.LS;
-                    nextRun.Segs[0] = ev2.FS;
+                    run.Segs[run.Segs.Length - 1] = cornerEval.LS;
+                    nextRun.Segs[0] = cornerEval.FS;
                     run.Corner = new CornerInfo
                     {
                         AngleDeg = ev.TurnDeg,
                         EstimatedRadius = ev.EstimatedRadius,
-                        Vertex = ev2.Vertex,
+                        Vertex = cornerEval.Vertex,
                         Intersected = true,
                         SegmentBefore = -1   // set when the cumulative segment list is built
                     };
                     if (forced)
                     {
                         int outside = 0;
-                        foreach (var p in ev2.Pts) if (Math.Min(ev2.LS.Distance(p), ev2.FS.Distance(p)) > tol) outside++;
+                        foreach (var p in cornerEval.Pts) if (Math.Min(cornerEval.LS.Distance(p), cornerEval.FS.Distance(p)) > tol) outside++;
                         curve.Messages.Add(new FitMessage(MessageSeverity.Warning, "W_SHARP_FORCED",
                             "Corner at " + ev.ApproxVertex + ": sharp corner forced by the minimum radius" +
-                            (ev2.FilletOk ? " (a fillet of radius " + ev2.Fillet.Radius.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " would fit the points)" : "")
+                            (cornerEval.FilletOk ? " (a fillet of radius " + cornerEval.Fillet.Radius.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " would fit the points)" : "")
                             + "; " + outside + " point(s) up to " + sharpDev.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + " off."));
                     }
                 }
                 else if (decision == "fillet")
                 {
-                    run.Segs[run.Segs.Length - 1] = ev2.LF;
-                    nextRun.Segs[0] = ev2.FF;
-                    run.Fillet = ev2.Fillet;
+                    run.Segs[run.Segs.Length - 1] = cornerEval.LF;
+                    nextRun.Segs[0] = cornerEval.FF;
+                    run.Fillet = cornerEval.Fillet;
                     if (made)
                     {
                         // an arc below the minimum radius, at a free end or across a vertex with
                         // a tangent jump, was made into an arc of the minimum radius
                         int outside = 0;
-                        foreach (var p in ev2.Pts) if (Math.Min(Math.Min(ev2.LF.Distance(p), ev2.FF.Distance(p)), ev2.Fillet.Distance(p)) > tol) outside++;
-                        curve.Messages.Add(new FitMessage(ev2.FilletDev > tol ? MessageSeverity.Warning : MessageSeverity.Info,
-                            ev2.FilletDev > tol ? "W_MIN_RADIUS_ARC" : "I_MIN_RADIUS_ARC",
+                        foreach (var p in cornerEval.Pts) if (Math.Min(Math.Min(cornerEval.LF.Distance(p), cornerEval.FF.Distance(p)), cornerEval.Fillet.Distance(p)) > tol) outside++;
+                        curve.Messages.Add(new FitMessage(cornerEval.FilletDev > tol ? MessageSeverity.Warning : MessageSeverity.Info,
+                            cornerEval.FilletDev > tol ? "W_MIN_RADIUS_ARC" : "I_MIN_RADIUS_ARC",
                             "Turn at " + ev.ApproxVertex + " (" + ev.TurnDeg.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)
-                            + " deg): an arc of the minimum radius " + ev2.Fillet.Radius.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)
-                            + " replaces a smaller one" + (ev2.FilletDev > tol ? "; " + outside + " point(s) up to " + ev2.FilletDev.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + " off" : "") + "."));
+                            + " deg): an arc of the minimum radius " + cornerEval.Fillet.Radius.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)
+                            + " replaces a smaller one" + (cornerEval.FilletDev > tol ? "; " + outside + " point(s) up to " + cornerEval.FilletDev.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + " off" : "") + "."));
                     }
-                    else if (ev2.SharpOk && !sharpOk && ev2.Fillet.Radius <= sharpMax)
+                    else if (cornerEval.SharpOk && !sharpOk && cornerEval.Fillet.Radius <= sharpMax)
                     {
                         // a sharp vertex would not have fitted the points: say so
                         int outside = 0;
-                        foreach (var p in ev2.Pts) if (Math.Min(ev2.LS.Distance(p), ev2.FS.Distance(p)) > tol) outside++;
+                        foreach (var p in cornerEval.Pts) if (Math.Min(cornerEval.LS.Distance(p), cornerEval.FS.Distance(p)) > tol) outside++;
                         curve.Messages.Add(new FitMessage(MessageSeverity.Info, "I_FILLET",
                             "Corner at " + ev.ApproxVertex + ": a sharp vertex would leave " + outside + " point(s) up to " + sharpDev.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)
-                            + " off; a tangent fillet of radius " + ev2.Fillet.Radius.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " was fitted instead."));
+                            + " off; a tangent fillet of radius " + cornerEval.Fillet.Radius.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " was fitted instead."));
                     }
                 }
                 else
@@ -614,7 +612,7 @@ namespace Calrero.Core.Pipeline
 
             // cumulative segment list and corner indices
             int segCount = 0;
-            var corned = new HashSet<int>();
+            var cornerJoints = new HashSet<int>();
             var segList = new List<ChainSegment>();
             for (int ri = 0; ri < runs.Count; ri++)
             {
@@ -641,7 +639,7 @@ namespace Calrero.Core.Pipeline
                     // The corner lies after the last segment added for this run, which is the
                     // fillet when there is one.
                     run.Corner.SegmentBefore = segCount - 1;
-                    corned.Add(segCount - 1);
+                    cornerJoints.Add(segCount - 1);
                     curve.Corners.Add(run.Corner);
                 }
                 if (run.Connector.HasValue)
@@ -653,8 +651,8 @@ namespace Calrero.Core.Pipeline
                     // The joints on both sides of a connector are excluded from the joint-defect
                     // check: the index before it is the run's last segment, and this one is the
                     // connector itself.
-                    corned.Add(segCount - 1);
-                    corned.Add(segCount);
+                    cornerJoints.Add(segCount - 1);
+                    cornerJoints.Add(segCount);
                     segCount++;
                 }
             }
@@ -749,7 +747,7 @@ namespace Calrero.Core.Pipeline
             curve.SeamTangentDefectDeg = seamDeg;
 
             // worst tangent jump at the free joints (corners aside)
-            curve.MaxJointDefectDeg = JointDefects(curve, corned);
+            curve.MaxJointDefectDeg = JointDefects(curve, cornerJoints);
 
             if (arcsKept > 0)
             {
@@ -909,7 +907,7 @@ namespace Calrero.Core.Pipeline
         private static void FewerSegments(IReadOnlyList<Vec2> points, OrderedChain chain,
                                           List<RunInfo> runs, FitOptions opt, double spacing, double noise)
         {
-            int off = 0;
+            int runIdx = 0;
             foreach (var run in runs)
             {
                 FitContext.ThrowIfCancelled();
@@ -917,14 +915,14 @@ namespace Calrero.Core.Pipeline
                 {
                     var pts2 = new List<Vec2>(run.Local.Count);
                     foreach (int li2 in run.Local) pts2.Add(points[chain.RawIndices[li2]]);
-                    var better = RunFitter.TryFewerSegments(run.Fit, pts2, run.Closed, opt, spacing, noise, "run " + off);
+                    var better = RunFitter.TryFewerSegments(run.Fit, pts2, run.Closed, opt, spacing, noise, "run " + runIdx);
                     if (!ReferenceEquals(better, run.Fit))
                     {
                         run.Fit = better;
                         run.Segs = (ChainSegment[])better.Segments.Clone();
                     }
                 }
-                off++;
+                runIdx++;
             }
         }
 
@@ -1099,7 +1097,7 @@ namespace Calrero.Core.Pipeline
                     // tangent and turning direction are kept, and the length is a full turn at
                     // rMin.
                     var p0 = c0 + (o.P - c0) * (rMin / o.Radius);
-                    var circ = new ChainSegment(p0, o.T, Math.Sign(o.Kappa) / rMin, 2 * Math.PI * rMin);
+                    var circ = new ChainSegment(p0, o.T, Math.Sign(o.Kappa) / rMin, Tau * rMin);
                     rep.Circles.Add(o.Radius);
                     run.Segs = new[] { circ };
                     if (Diagnostics.Enabled)
@@ -1174,9 +1172,9 @@ namespace Calrero.Core.Pipeline
             }
 
             var changed = new List<int[]>();      // groups to remove
-            var vertexy = new List<TurnEvent>();  // new corner of a group inside the part, null otherwise
+            var newCorners = new List<TurnEvent>();  // new corner of a group inside the part, null otherwise
             var zoneFor = new List<int>();        // corner zone for a terminal group, -1 = new corner, -2 = free end
-            var makeBefore = new List<int>();     // for a group at a free end: the extended segment, -1 = none
+            var extendedSeg = new List<int>();    // for a group at a free end: the extended segment, -1 = none
             var work = (ChainSegment[])segs.Clone();
             foreach (var gr in groups)
             {
@@ -1187,7 +1185,7 @@ namespace Calrero.Core.Pipeline
                 if (!run.Closed && (g0 == 0 || g1 == n - 1))
                 {
                     int zone = g0 == 0 ? zoneBefore : zoneAfter;
-                    if (zone >= 0) { changed.Add(gr); vertexy.Add(null); zoneFor.Add(zone); makeBefore.Add(-1); continue; }
+                    if (zone >= 0) { changed.Add(gr); newCorners.Add(null); zoneFor.Add(zone); extendedSeg.Add(-1); continue; }
                     // no corner zone: extend the neighbouring segment over the part that is cut off
                     double extra = 0.0;
                     foreach (int i in gr) extra += segs[i].L;
@@ -1195,7 +1193,7 @@ namespace Calrero.Core.Pipeline
                     var sn = work[neigh];
                     // the end is pulled along the segment's own tangent: an arc may only be
                     // extended up to just below its full circle; a line has no such limit
-                    if (!sn.IsLine) extra = Math.Min(extra, Math.Max(0.0, (2 * Math.PI - 0.05) * sn.Radius - sn.L));
+                    if (!sn.IsLine) extra = Math.Min(extra, Math.Max(0.0, (Tau - 0.05) * sn.Radius - sn.L));
                     // At the start the segment is pulled backwards: its start point and tangent
                     // are moved by -extra along the curve and its length grows by extra. At the
                     // end only the length grows.
@@ -1204,23 +1202,23 @@ namespace Calrero.Core.Pipeline
                         : new ChainSegment(sn.P, sn.T, sn.Kappa, sn.L + extra);
                     rep.FreeEndArcs += gr.Length;
                     // the points of the cut-off arcs go to the extended segment
-                    changed.Add(gr); vertexy.Add(null); zoneFor.Add(-2); makeBefore.Add(neigh);
+                    changed.Add(gr); newCorners.Add(null); zoneFor.Add(-2); extendedSeg.Add(neigh);
                     continue;
                 }
                 double sweep = 0, arcLen = 0, rbig = 0;
                 foreach (int i in gr) { sweep += segs[i].Sweep; arcLen += segs[i].L; rbig = Math.Max(rbig, segs[i].Radius); }
                 var first = segs[g0];
                 var last = segs[g1];
-                var hint = last.EndTangent;
+                var endTangent = last.EndTangent;
                 var atEnd = last.End;
                 // the new corner: where the tangents at both ends of the group meet (the
                 // midpoint when they are parallel or meet too far away)
-                double det = first.T.Cross(hint);
+                double det = first.T.Cross(endTangent);
                 // Intersection of the tangent lines at the two ends of the group: first.P +
-                // first.T * t, with t = (atEnd - first.P) x hint / (first.T x hint). When |det| <=
+                // first.T * t, with t = (atEnd - first.P) x endTangent / (first.T x endTangent). When |det| <=
                 // 1e-6 the tangents count as parallel and the midpoint of the group's chord stands
                 // in for the vertex.
-                Vec2 xc = Math.Abs(det) > 1e-6 ? first.P + first.T * ((atEnd - first.P).Cross(hint) / det) : (first.P + atEnd) * 0.5;
+                Vec2 xc = Math.Abs(det) > 1e-6 ? first.P + first.T * ((atEnd - first.P).Cross(endTangent) / det) : (first.P + atEnd) * 0.5;
                 // A vertex farther from the chord midpoint than 4 * largest radius + group length
                 // + 10 * spacing would drag the new corner far off the data, so the midpoint is
                 // used instead.
@@ -1231,7 +1229,7 @@ namespace Calrero.Core.Pipeline
                 // length of the range is meaningful here, not its position on the chain.
                 var ev = new TurnEvent { K1 = -1, K2 = -1, Turn = sweep, EstimatedRadius = rbig, Sharp = true,
                                          ApproxVertex = xc, SStart = 0, SEnd = arcLen };
-                changed.Add(gr); vertexy.Add(ev); zoneFor.Add(-1); makeBefore.Add(-1);
+                changed.Add(gr); newCorners.Add(ev); zoneFor.Add(-1); extendedSeg.Add(-1);
             }
             if (changed.Count == 0) { output.Add(run); return 0; }
 
@@ -1243,9 +1241,9 @@ namespace Calrero.Core.Pipeline
             for (int gIdx = 0; gIdx < changed.Count; gIdx++)
             {
                 foreach (int i in changed[gIdx]) grpOfSeg[i] = gIdx;
-                if (vertexy[gIdx] != null)
+                if (newCorners[gIdx] != null)
                 {
-                    sharp.Add(vertexy[gIdx]);
+                    sharp.Add(newCorners[gIdx]);
                     sharpIdxOfChg[gIdx] = sharp.Count - 1;
                     added++;
                     absorbed.Add(sharpIdxOfChg[gIdx]);
@@ -1279,7 +1277,7 @@ namespace Calrero.Core.Pipeline
                 // extended neighbour. Points of any other group are given to the group's corner
                 // zone, which changes zoneOf in place for later corner evaluation.
                 if (gIdx < 0) bySeg[s].Add(k);
-                else if (zoneFor[gIdx] == -2) bySeg[makeBefore[gIdx]].Add(k);
+                else if (zoneFor[gIdx] == -2) bySeg[extendedSeg[gIdx]].Add(k);
                 else zoneOf[run.Local[k]] = sharpIdxOfChg[gIdx];
             }
             var pieces = new List<RunInfo>();
@@ -1337,7 +1335,7 @@ namespace Calrero.Core.Pipeline
                 {
                     // A new interior corner ends the current piece. A removed terminal or free-end
                     // group adds no corner, so the segments on both sides stay in the same piece.
-                    if (vertexy[gIdx] != null && pieceSegs.Count > 0) Flush(vertexy[gIdx]);
+                    if (newCorners[gIdx] != null && pieceSegs.Count > 0) Flush(newCorners[gIdx]);
                     // removed groups are not pieces of their own
                     continue;
                 }
@@ -1349,13 +1347,13 @@ namespace Calrero.Core.Pipeline
 
             if (Diagnostics.Enabled)
             {
-                foreach (var ev in vertexy)
+                foreach (var ev in newCorners)
                     if (ev != null) Diagnostics.Write(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "    post-fit corner at {0}: turn {1:F1} deg, fitted R {2:F2} < {3:F2}",
                         ev.ApproxVertex, ev.TurnDeg, ev.EstimatedRadius, rMin));
                 int term = 0, extend = 0;
                 for (int gIdx = 0; gIdx < changed.Count; gIdx++)
-                    if (vertexy[gIdx] == null)
+                    if (newCorners[gIdx] == null)
                     {
                         if (zoneFor[gIdx] >= 0) term++;
                         else if (zoneFor[gIdx] == -2) extend++;

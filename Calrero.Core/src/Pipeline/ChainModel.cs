@@ -152,11 +152,11 @@ namespace Calrero.Core.Pipeline
             if (seg.Kappa == 0) return seg.T.Dot(q - seg.P);
             Vec2 ctr = seg.Center;
             double sweep = MathUtil.SignedAngle(seg.P - ctr, q - ctr);
-            double cc = seg.Kappa > 0 ? sweep : -sweep;
+            double forwardSweep = seg.Kappa > 0 ? sweep : -sweep;
             // Wrapping puts the result in [0, 2π/|κ|), so a point just behind the start reads as
             // almost a full circle.
-            if (cc < 0) cc += 2 * Math.PI;
-            return cc / Math.Abs(seg.Kappa);
+            if (forwardSweep < 0) forwardSweep += MathUtil.Tau;
+            return forwardSweep / Math.Abs(seg.Kappa);
         }
 
         /// <summary>
@@ -170,8 +170,8 @@ namespace Calrero.Core.Pipeline
         ///   kappa = sum(2·(rel·n)·|rel|²) / sum(|rel|⁴)
         /// </code>
         /// It is then refined by up to four Newton steps, with finite-difference derivatives,
-        /// on the geometric cost <c>sum(|q - c_q| - r)²</c>. Each step is capped at half the
-        /// current curvature and kept only if it lowers the cost.
+        /// on the geometric cost <c>sum(|q - c_q| - r)²</c>. A step larger than the current
+        /// curvature is cut to half of it, and a step is kept only if it lowers the cost.
         /// </summary>
         public static double TangentConstrainedCurvature(IReadOnlyList<Vec2> pts,
             int a, int b, Vec2 p, Vec2 t)
@@ -276,7 +276,7 @@ namespace Calrero.Core.Pipeline
                 m.Kappa[i] = prims[i].Kappa;
                 double len = prims[i].ArcLengthBetween(
                     prims[i].Project(joints[i]), prims[i].Project(joints[i + 1]));
-                // Like len > 0, this catches NaN as well as zero and negative lengths.
+                // The negated comparison catches NaN as well as zero and negative lengths.
                 if (!(len > 0)) len = Math.Max(Vec2.Distance(joints[i], joints[i + 1]), 0.001);
                 m.L[i] = len;
             }

@@ -304,7 +304,7 @@ namespace Calrero.Core.Pipeline
             double[,] Aa = new double[np, np];
             double[] rn = new double[m];
             double[] dn = new double[n];
-            double[] calcsBuf = new double[np];
+            double[] rhs = new double[np];
             var candSegs = new ChainSegment[segs.Length];
 
             Iterations = 0;
@@ -334,10 +334,10 @@ namespace Calrero.Core.Pipeline
                     Residuals(candSegs, rp, dp, from);
                     for (int i = 0; i < m; i++)
                     {
-                        double grad = rp[i] - r[i];
+                        double dr = rp[i] - r[i];
                         // Skipping zeros keeps J sparse for the normal-equation loops, which step
                         // over zero entries.
-                        if (grad != 0) J[i][j] = grad / step;
+                        if (dr != 0) J[i][j] = dr / step;
                     }
                     x[j] = orig;
                 }
@@ -374,8 +374,8 @@ namespace Calrero.Core.Pipeline
                     for (int a = 0; a < np; a++)
                         Aa[a, a] += lambda * Math.Max(A[a, a], 1e-12);
 
-                    for (int j = 0; j < np; j++) calcsBuf[j] = -g[j];
-                    double[] delta = LinearSolver.SolveSymmetric(Aa, calcsBuf);
+                    for (int j = 0; j < np; j++) rhs[j] = -g[j];
+                    double[] delta = LinearSolver.SolveSymmetric(Aa, rhs);
                     // A factorisation failure is treated like a rejected step: more damping, then
                     // another try.
                     if (delta == null) { lambda *= 10; continue; }

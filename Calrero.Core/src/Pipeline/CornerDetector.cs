@@ -41,16 +41,16 @@ namespace Calrero.Core.Pipeline
             if (n < 5) return events;
 
             double h = chain.Step;
-            int radius = 2;   // chord lag
+            int lag = 2;   // chord lag
 
             // Unwrapped tangent angle.
             double[] theta = new double[n];
-            Vec2 d = chain.Direction(0, radius);
+            Vec2 d = chain.Direction(0, lag);
             double prev = d.Angle;
             theta[0] = prev;
             for (int i = 1; i < n; i++)
             {
-                d = chain.Direction(i, radius);
+                d = chain.Direction(i, lag);
                 double a = d.Angle;
                 // Each step is wrapped to the short way round before accumulating, which keeps
                 // theta continuous across the ±π branch cut.
@@ -131,8 +131,8 @@ namespace Calrero.Core.Pipeline
                     for (int x = i; x < j; x++) dilated[chain.Idx(x)] = true;
             }
 
-            int kkStart = -1;
-            int m = chain.Closed ? n : n;
+            int runStart = -1;
+            int m = n;
             int startOffset = 0;
 
             if (chain.Closed)
@@ -149,19 +149,19 @@ namespace Calrero.Core.Pipeline
                 // The extra pass at x == m flushes a run still open at the end.
                 bool f = x < m && dilated[i];
 
-                if (f && kkStart < 0) kkStart = x;
+                if (f && runStart < 0) runStart = x;
 
                 if (!f || x == m)
                 {
-                    if (kkStart >= 0)
+                    if (runStart >= 0)
                     {
-                        int kkEnd = x - 1;
-                        TurnEvent ev = BuildEvent(chain, theta, kkStart, kkEnd, startOffset,
+                        int runEnd = x - 1;
+                        TurnEvent ev = BuildEvent(chain, theta, runStart, runEnd, startOffset,
                                                   h, opt, spacing);
                         // Runs whose net turn is below CornerAngleDeg are dropped.
                         if (ev != null && Math.Abs(ev.Turn) >= minTurn)
                             events.Add(ev);
-                        kkStart = -1;
+                        runStart = -1;
                     }
                 }
             }
@@ -170,13 +170,13 @@ namespace Calrero.Core.Pipeline
         }
 
         private static TurnEvent BuildEvent(SmoothChain chain, double[] theta,
-                                            int kkStart, int kkEnd, int offset,
+                                            int runStart, int runEnd, int offset,
                                             double hs, FitOptions opt, double spacing)
         {
             int n = chain.Count;
-            int K = chain.Closed ? (kkStart + offset) % n : kkStart;
-            int Kend = chain.Closed ? (kkEnd + offset) % n : kkEnd;
-            int run = kkEnd - kkStart + 1;
+            int K = chain.Closed ? (runStart + offset) % n : runStart;
+            int Kend = chain.Closed ? (runEnd + offset) % n : runEnd;
+            int run = runEnd - runStart + 1;
 
             // Open runs touching the first or last two samples are rejected because the tangents
             // two steps outside them do not exist.
@@ -195,8 +195,8 @@ namespace Calrero.Core.Pipeline
                 turn = UnwrapTurn(theta, chain, K - 2, Kend + 2);
 
             // Radius from a circle fitted to the samples across the run.
-            int lo = kkStart - 1;
-            int hi = kkEnd + 1;
+            int lo = runStart - 1;
+            int hi = runEnd + 1;
             List<Vec2> spread = new List<Vec2>();
             for (int x = lo; x <= hi; x++)
                 spread.Add(chain.Samples[chain.Idx(chain.Closed ? x + offset : x)]);

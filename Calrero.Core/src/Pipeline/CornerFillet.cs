@@ -217,33 +217,33 @@ namespace Calrero.Core.Pipeline
             Vec2 e = Foot(last, centre);
             Vec2 g = Foot(first, centre);
 
-            double last5 = last.ParamAlongSigned(e);
-            double first5 = first.ParamAlongSigned(g);
+            double sLast = last.ParamAlongSigned(e);
+            double sFirst = first.ParamAlongSigned(g);
             // The tangent points must lie strictly inside both pieces: past the start of last and
             // before the end of first.
-            if (last5 <= 1e-6 || first.L - first5 <= 1e-6) return Fail(7, r);
+            if (sLast <= 1e-6 || first.L - sFirst <= 1e-6) return Fail(7, r);
             // Rejects a foot parameter more than half a turn beyond the arc's end.
-            if (!last.IsLine && last5 > last.L + Math.PI * last.Radius) return Fail(8, r);
+            if (!last.IsLine && sLast > last.L + Math.PI * last.Radius) return Fail(8, r);
 
-            Vec2 t7 = last.TangentAt(last5);
-            Vec2 t8 = first.TangentAt(first5);
+            Vec2 tanLast = last.TangentAt(sLast);
+            Vec2 tanFirst = first.TangentAt(sFirst);
 
             double sweep = MathUtil.SignedAngle(e - centre, g - centre);
             double inSweep = turn > 0 ? sweep : -sweep;
-            if (inSweep < 0) inSweep += 2 * Math.PI;
+            if (inSweep < 0) inSweep += MathUtil.Tau;
             // The fillet must sweep in the turn direction by no more than a half turn plus a
             // little slack.
             if (inSweep > Math.PI + 1e-3 || inSweep < 1e-9) return Fail(9, r);
 
-            fillet = new ChainSegment(e, t7, turn / r, inSweep * r);
+            fillet = new ChainSegment(e, tanLast, turn / r, inSweep * r);
             // The fillet's end tangent must match the trimmed first piece to within about 0.8°, or
             // the joint would have a kink.
-            if (fillet.EndTangent.Dot(t8) < 0.9999) return Fail(10, r);
+            if (fillet.EndTangent.Dot(tanFirst) < 0.9999) return Fail(10, r);
 
             // Both trimmed pieces keep their curvature; only their extent changes, ending at e and
             // starting at g.
-            lastTrimmed = new ChainSegment(last.P, last.T, last.Kappa, last5);
-            firstTrimmed = new ChainSegment(g, t8, first.Kappa, first.L - first5);
+            lastTrimmed = new ChainSegment(last.P, last.T, last.Kappa, sLast);
+            firstTrimmed = new ChainSegment(g, tanFirst, first.Kappa, first.L - sFirst);
             return true;
         }
 

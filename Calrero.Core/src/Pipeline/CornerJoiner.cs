@@ -79,7 +79,7 @@ namespace Calrero.Core.Pipeline
                 // direction. Wrapping it into [0, 2π) then turns a vertex just behind the start
                 // into a near-full turn, and the length check below rejects that.
                 if (last.Kappa < 0) sweep = -sweep;
-                if (sweep < 0) sweep += 2 * Math.PI;
+                if (sweep < 0) sweep += MathUtil.Tau;
                 double l = sweep * last.Radius;
                 // The arc may grow by at most maxDist beyond its current length.
                 if (l <= 1e-6 || l > last.L + maxDist) return JoinFail(5);
@@ -101,18 +101,17 @@ namespace Calrero.Core.Pipeline
             {
                 Vec2 cutPt = best;
                 double sweep = MathUtil.SignedAngle(first.P - first.Center, cutPt - first.Center);
-                // cutLen is in radians along the arc's direction, and multiplying by Radius gives
-                // arc length. This sweep is not wrapped, so a small backward cut stays negative
-                // and extends B rather than becoming a near-full turn.
-                double cutLen = first.Kappa > 0 ? sweep : -sweep;
-                double l = first.L - cutLen * first.Radius;
+                // cutAngle runs in the arc's direction. This sweep is not wrapped, so a small
+                // backward cut stays negative and extends B rather than becoming a near-full turn.
+                double cutAngle = first.Kappa > 0 ? sweep : -sweep;
+                double l = first.L - cutAngle * first.Radius;
                 // A negative cut lengthens the arc backwards, and that growth is bounded by
                 // maxDist.
-                if (l <= 1e-6 || -cutLen * first.Radius > maxDist) return JoinFail(7);
+                if (l <= 1e-6 || -cutAngle * first.Radius > maxDist) return JoinFail(7);
                 b.P = cutPt;
                 // Moving an arc's start also turns its start tangent, so the tangent is re-read at
                 // the new start.
-                b.T = first.TangentAt(cutLen * first.Radius);
+                b.T = first.TangentAt(cutAngle * first.Radius);
                 b.L = l;
             }
 

@@ -75,8 +75,7 @@ namespace Calrero.Core.Pipeline
             // kappa. A quarter circle of radius 1 has alpha = pi/4 and kappa = 1, which gives L =
             // pi/2.
             double L = 2 * Math.Atan2(sine, cosine) / kappa;
-            // The negated test also catches NaN. A chord at or behind the tangent gives a
-            // non-positive length, which falls back to the chord.
+            // The negated test also catches NaN; a NaN or tiny length falls back to the chord.
             if (!(L > 1e-6)) L = Math.Sqrt(l2);
             return new ChainSegment(a, t0, kappa, L);
         }
@@ -266,7 +265,7 @@ namespace Calrero.Core.Pipeline
             for (int i = 0, o = 0; i < IsLine.Length; i++)
             {
                 if (i == j) continue;
-                // Span i-1 is the one that now runs from J_{j-1} to what used to
+                // Span j-1 (merged) is the one that now runs from J_{j-1} to what used to
                 // be J_{j+1}; it is the one whose kind changes.
                 line[o] = i == merged ? mergedIsLine : IsLine[i];
                 o++;
@@ -456,10 +455,10 @@ namespace Calrero.Core.Pipeline
             else if (Sign != 0)
             {
                 double len = e.Length;
-                double along = len > 1e-12
+                double sideOffset = len > 1e-12
                     ? span.T.Cross(e) / len * Math.Min(len, 1000.0)
                     : 0.0;
-                double bad = Sign > 0 ? Math.Max(0.0, -along) : Math.Max(0.0, along);
+                double bad = Sign > 0 ? Math.Max(0.0, -sideOffset) : Math.Max(0.0, sideOffset);
                 signed = SignWeight * bad;
             }
             if (!Model.Closed)
@@ -709,8 +708,8 @@ namespace Calrero.Core.Pipeline
             }
             var g = new double[np];
             var adiag = new double[np];
-            int blockCount = Model.Closed ? 4 : 0;
-            var sys = new KktSystem(np + K, blockCount, ForceDenseSolver);
+            int borderSize = Model.Closed ? 4 : 0;
+            var sys = new KktSystem(np + K, borderSize, ForceDenseSolver);
             KktSystem denseSys = null;
             double[] spanJac = null;
             var rowBase = new double[scratch.Length];
@@ -745,10 +744,10 @@ namespace Calrero.Core.Pipeline
                     for (int t = 0; t < nc; t++)
                     {
                         int p = cols[t];
-                        bool sideJoint = (p % 3) == 2;
+                        bool isAngle = (p % 3) == 2;
                         // Angles get a smaller step than positions. A small change in theta moves
                         // points far along a long span.
-                        double h = sideJoint ? 1e-7 : 1e-4;
+                        double h = isAngle ? 1e-7 : 1e-4;
                         double orig = x[p];
                         x[p] = orig + h;
                         SetParams(x);
@@ -781,8 +780,8 @@ namespace Calrero.Core.Pipeline
                             // overrun penalty is inactive.
                             if (ait == 0.0) continue;
                             g[cols[t]] += ait * ri;
-                            for (int s2 = t; s2 < nc; s2++)
-                                sc[t, s2] += ait * spanJac[off + s2];
+                            for (int t2 = t; t2 < nc; t2++)
+                                sc[t, t2] += ait * spanJac[off + t2];
                         }
                     }
                     for (int t = 0; t < nc; t++)
@@ -818,7 +817,7 @@ namespace Calrero.Core.Pipeline
                     // Only the joint parameters are taken from the step; the
                     // multipliers are dropped.
                     var xTry = (double[])x.Clone();
-                    for (int p = 0; p < 3 * Model.JointCount; p++)
+                    for (int p = 0; p < np; p++)
                         xTry[p] += delta[ParamPos(p)];
                     SetParams(xTry);
 

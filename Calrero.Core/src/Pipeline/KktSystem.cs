@@ -106,7 +106,7 @@ namespace Calrero.Core.Pipeline
             if (_dense) return LinearSolver.SolveGeneral(_full, Rhs);
 
             // One banded solve carrying the right-hand side plus, for each
-            // border unknown, the banded part of its equation ("r" columns).
+            // border unknown, its coupling column E[:,k] in the band rows.
             int nrhs = 1 + _border;
             var b = new double[_nb][];
             for (int i = 0; i < _nb; i++)
@@ -128,7 +128,7 @@ namespace Calrero.Core.Pipeline
                 return Finite(x) ? x : null;
             }
 
-            // Schur: S = D - Fa * Xb, g = rhs_b - Fa * rhs_a, S*x_b = g
+            // Schur: S = D - F*(A^-1*E), g = rhs_b - F*(A^-1*rhs_a), S*x_b = g
             int nd = _border;
             var S = new double[nd, nd];
             var g = new double[nd];
@@ -210,7 +210,7 @@ namespace Calrero.Core.Pipeline
 
                 double[] rowK = band[k];
                 double pivot = rowK[HalfBand];
-                double[] rk2 = rhs[k];
+                double[] rhsK = rhs[k];
                 for (int i = k + 1; i <= lastRow; i++)
                 {
                     double[] ri = band[i];
@@ -223,7 +223,7 @@ namespace Calrero.Core.Pipeline
                     for (int j = k + 1; j <= lastCol; j++)
                         ri[j - i + HalfBand] -= f * rowK[j - k + HalfBand];
                     var rr = rhs[i];
-                    for (int c = 0; c < nrhs; c++) rr[c] -= f * rk2[c];
+                    for (int c = 0; c < nrhs; c++) rr[c] -= f * rhsK[c];
                 }
             }
 

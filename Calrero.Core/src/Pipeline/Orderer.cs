@@ -115,12 +115,12 @@ namespace Calrero.Core.Pipeline
             var dist = new List<double>();
             // The search radius is never below 10x the spacing, even when MaxGap is smaller; with
             // spacing 20 and MaxGap 100 it is 200.
-            double maxk = Math.Max(MaxGap, d * 10.0);
+            double searchRadius = Math.Max(MaxGap, d * 10.0);
             var isolated = new bool[n];
             for (int i = 0; i < n; i++)
             {
                 if ((i & 1023) == 0) FitContext.ThrowIfCancelled();
-                grid.KNearest(pos[i], K, maxk, i, nb, dist);
+                grid.KNearest(pos[i], K, searchRadius, i, nb, dist);
                 // The isolation gate uses only the nearest neighbour, so a point with one close
                 // neighbour is kept even if its other neighbours are distant.
                 if (nb.Count == 0 || dist[0] > Math.Max(d * 6.0, AssignDistance))
@@ -162,7 +162,7 @@ namespace Calrero.Core.Pipeline
 
             // Decompose each tree component into its longest path.
             var comp = new int[n];
-            var uninitialized = new List<List<int>>();
+            var components = new List<List<int>>();
             for (int i = 0; i < n; i++) comp[i] = -1;
             for (int i = 0; i < n; i++)
             {
@@ -173,7 +173,7 @@ namespace Calrero.Core.Pipeline
                 dsu.Find(i);
                 var members = new List<int>();
                 var stack = new Stack<int>();
-                stack.Push(i); comp[i] = uninitialized.Count;
+                stack.Push(i); comp[i] = components.Count;
                 while (stack.Count > 0)
                 {
                     int u = stack.Pop();
@@ -182,14 +182,14 @@ namespace Calrero.Core.Pipeline
                     for (int k = 0; k < neigh.Count; k++)
                     {
                         int v = neigh[k];
-                        if (comp[v] < 0) { comp[v] = uninitialized.Count; stack.Push(v); }
+                        if (comp[v] < 0) { comp[v] = components.Count; stack.Push(v); }
                     }
                 }
-                uninitialized.Add(members);
+                components.Add(members);
             }
             var rawPaths = new List<List<int>>();
             var onPath = new bool[n];
-            foreach (var members in uninitialized)
+            foreach (var members in components)
             {
                 // A one-member component cannot hold a path; it is never on a path and becomes an
                 // orphan below.
@@ -202,7 +202,7 @@ namespace Calrero.Core.Pipeline
             }
 
             if (sw != null)
-                Diagnostics.Write("    order: n=" + n + " edges=" + edges.Count + " components=" + uninitialized.Count + " paths=" + rawPaths.Count + " (" + sw.ElapsedMilliseconds + " ms)");
+                Diagnostics.Write("    order: n=" + n + " edges=" + edges.Count + " components=" + components.Count + " paths=" + rawPaths.Count + " (" + sw.ElapsedMilliseconds + " ms)");
             FitContext.ThrowIfCancelled();
 
             // Bridge small gaps endpoint-to-endpoint.
@@ -354,7 +354,7 @@ namespace Calrero.Core.Pipeline
             foreach (var ch in result.Chains)
             {
                 if (ch.RawIndices == null) continue;
-                // insertion of kv pairs is not globally sorted - do it properly.
+                // Spliced points were appended unsorted, so each chain's points are sorted by S here.
                 int m = ch.RawIndices.Length;
                 var order = new int[m];
                 for (int i = 0; i < m; i++) order[i] = i;

@@ -5,7 +5,7 @@ using Calrero.Core.Geometry;
 namespace Calrero.Core.Pipeline
 {
     /// <summary>
-    /// Step 1: Pre-processing: dedupe coincident points and thin ultra-dense
+    /// Pre-processing: dedupe coincident points and thin ultra-dense
     /// runs to the dominant spacing, while remembering the mapping back to source indices.
     /// </summary>
     public static class Preprocess

@@ -120,12 +120,12 @@ namespace Calrero.Core.Pipeline {
             Segmenter.RelaxJoints(pts, prims, Math.Max(3, minPts), minPts, 2);
 
             if (closed && prims.Count >= 3) {
-                int last = prims.Count;
-                if (prims[last - 1].Count < 2 * minPts) {
+                int count = prims.Count;
+                if (prims[count - 1].Count < 2 * minPts) {
                     // A short trailing primitive is merged into its predecessor when the joined
                     // fit stays within 1.5·tolSeg.
-                    Primitive merged = Primitive.FitBest(pts, prims[last - 2].A, nAll - 1, tolSeg * 1.5);
-                    if (merged.MaxDev <= tolSeg * 1.5) { prims[last - 2] = merged; prims.RemoveAt(last - 1); }
+                    Primitive merged = Primitive.FitBest(pts, prims[count - 2].A, nAll - 1, tolSeg * 1.5);
+                    if (merged.MaxDev <= tolSeg * 1.5) { prims[count - 2] = merged; prims.RemoveAt(count - 1); }
                 }
                 // The same merge is applied to a short leading primitive, which is folded into the
                 // second one.
@@ -155,8 +155,8 @@ namespace Calrero.Core.Pipeline {
                         // Rotations add up modulo nAll, so Unrotate can map the results back to
                         // the input point order.
                         rotation = (rotation + off) % nAll;
-                        int cutLower = len + first.B;
-                        var newPrims = new List<Primitive> { Primitive.Fit(pts, 0, cutLower, comboPrim.IsLine) };
+                        int comboEnd = len + first.B;
+                        var newPrims = new List<Primitive> { Primitive.Fit(pts, 0, comboEnd, comboPrim.IsLine) };
                         for (int i = 1; i < prims.Count - 1; i++)
                             newPrims.Add(Primitive.Fit(pts, prims[i].A + len, prims[i].B + len, prims[i].IsLine));
                         prims = newPrims;
@@ -187,8 +187,7 @@ namespace Calrero.Core.Pipeline {
                 CircleFit c = prims[0].Circle;
                 Vec2 start = c.Project(pts[0]);
                 Vec2 t0 = c.TangentAt(start);
-                var C = new ChainSegment(start, t0, c.Kappa, 2.0 * Math.PI * c.Radius);
-                R.Segments = new[] { C };
+                R.Segments = new[] { new ChainSegment(start, t0, c.Kappa, MathUtil.Tau * c.Radius) };
                 R.FullCircle = true;
                 var dist = new double[nAll];
                 var assign = new int[nAll];
@@ -385,11 +384,11 @@ namespace Calrero.Core.Pipeline {
                 t += len;
 
                 if (!closed) {
-                    double minWave = Math.PI / 3.0;
+                    double minEndTurn = Math.PI / 3.0;
                     // On an open run, a group touching an end with a short end primitive and an
                     // end turn below 60 degrees is skipped.
-                    if ((idx == 0 && prims[0].Count < 2 * minPts && Math.Abs(turns[0]) < minWave)
-                        || (last == njoints - 1 && prims[n - 1].Count < 2 * minPts && Math.Abs(turns[njoints - 1]) < minWave)) continue;
+                    if ((idx == 0 && prims[0].Count < 2 * minPts && Math.Abs(turns[0]) < minEndTurn)
+                        || (last == njoints - 1 && prims[n - 1].Count < 2 * minPts && Math.Abs(turns[njoints - 1]) < minEndTurn)) continue;
                 }
 
                 Primitive pi = prims[idx], pj = prims[(last + 1) % n];
@@ -495,10 +494,9 @@ namespace Calrero.Core.Pipeline {
                 }
 
                 if (Diagnostics.Enabled) Diagnostics.Write(string.Format(Ci, "    split span {0} at point {1} (dist {2:F3}) -> K={3}", k, worstPt, d[worstPt], jm.SpanCount));
-                var wCopy = jr.Weights;
                 // A new refiner is needed because the span count changed. The current weights
                 // carry over.
-                jr = new JointRefiner(pts, jm, assign) { Sign = sign, Weights = wCopy, MinSpanLength = MinSpan };
+                jr = new JointRefiner(pts, jm, assign) { Sign = sign, Weights = jr.Weights, MinSpanLength = MinSpan };
                 jr.Refine();
                 Log("after split", jr, jm);
             }

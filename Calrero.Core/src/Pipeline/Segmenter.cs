@@ -56,8 +56,8 @@ namespace Calrero.Core.Pipeline
                     reachEnd = Reach(pts, i, n - 1, tol, false, Math.Max(Lmax, i + 2));
                 }
                 // a circle is taken only if it reaches clearly further than the line
-                bool preferLineWithHighOrder = reachEnd >= Lmax + Math.Max(2, minPts / 2);
-                int best = preferLineWithHighOrder ? reachEnd : Lmax;
+                bool useCircle = reachEnd >= Lmax + Math.Max(2, minPts / 2);
+                int best = useCircle ? reachEnd : Lmax;
 
                 // absorb a too-short tail so no tiny orphan primitive remains
                 if ((n - 1) - best > 0 && (n - 1) - best < minPts)
@@ -66,7 +66,7 @@ namespace Calrero.Core.Pipeline
                     if (tailMaxDev <= tol)
                     {
                         best = n - 1;
-                        preferLineWithHighOrder = false;
+                        useCircle = false;
                     }
                     else if (n - 1 - i >= 3)
                     {
@@ -74,14 +74,14 @@ namespace Calrero.Core.Pipeline
                         if (!circ.IsLine && circ.MaxDev <= tol)
                         {
                             best = n - 1;
-                            preferLineWithHighOrder = true;
+                            useCircle = true;
                         }
                     }
                 }
 
                 // Even when a circle is chosen, Fit returns a line if the circle turns out
                 // degenerate.
-                var prim = Primitive.Fit(pts, i, best, line: !preferLineWithHighOrder);
+                var prim = Primitive.Fit(pts, i, best, line: !useCircle);
                 prims.Add(prim);
                 i = best + 1;
                 // a single leftover last point is absorbed into the previous primitive
@@ -121,13 +121,13 @@ namespace Calrero.Core.Pipeline
             if (!Feasible(pts, a, lo, tol, line)) return lo;    // not even the minimum span fits
 
             // Exponential search: probe with doubling steps until a probe fails.
-            int ones = 4;
+            int step = 4;
 
             int lastFeasible = lo;
             int hi = last;
             while (true)
             {
-                int probe = Math.Min(lastFeasible + ones, last);
+                int probe = Math.Min(lastFeasible + step, last);
                 if (probe == lastFeasible) break;
 
                 if (!Feasible(pts, a, probe, tol, line))
@@ -138,18 +138,18 @@ namespace Calrero.Core.Pipeline
 
                 lastFeasible = probe;
                 if (lastFeasible == last) return lastFeasible;
-                ones *= 2;
+                step *= 2;
             }
 
             // Binary search between the last feasible probe and the failed one.
-            int lo2 = lastFeasible, hd2 = hi;
-            while (lo2 < hd2)
+            int lo2 = lastFeasible, hi2 = hi;
+            while (lo2 < hi2)
             {
-                // Rounding mid up keeps the loop moving. With hd2 = lo2 + 1, rounding down would
+                // Rounding mid up keeps the loop moving. With hi2 = lo2 + 1, rounding down would
                 // give mid = lo2 forever.
-                int mid = (lo2 + hd2 + 1) >> 1;
+                int mid = (lo2 + hi2 + 1) >> 1;
                 if (Feasible(pts, a, mid, tol, line)) lo2 = mid;
-                else hd2 = mid - 1;
+                else hi2 = mid - 1;
             }
 
             return lo2;
