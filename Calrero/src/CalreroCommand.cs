@@ -28,7 +28,7 @@ namespace Calrero
         public override string EnglishName
         { get { return "Calrero"; } }
 
-        // Shared by this command and CalreroSelect: the prompt, the picking rules, the toast.
+        // Shared by this command and CalreroSelect: the prompt, the picking rules, the summary line.
         public static Result SelectPoints(RhinoDoc doc, FitSession session)
         {
             // Pre-selection is accepted so objects already selected before the command starts are
@@ -255,7 +255,7 @@ namespace Calrero
             }
             finally
             {
-                // Keep the preview on when the panel is open, off otherwise.
+                // Restore the preview as it was before the command, and keep it on while the panel is open.
                 session.PreviewEnabled = previewWasEnabled
                   || (CalreroPlugin.Instance.PanelRegistered && Panels.IsPanelVisible(UI.CalreroPanel.PanelId));
             }

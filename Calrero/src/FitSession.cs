@@ -700,7 +700,7 @@ namespace Calrero
         public List<Point3d> Outliers = new List<Point3d>();
         public List<Point3d> Corners = new List<Point3d>();
 
-        public List<Line>[] Whiskers = new List<Line>[5];
+        public List<Line>[] Whiskers = new List<Line>[Palette.BucketCount];
 
         public List<Line> CombCcw = new List<Line>();
         public List<Line> CombCw = new List<Line>();

@@ -68,7 +68,7 @@ public static class PreviewBuilder
 
         // Five whisker lists, one per deviation colour bucket, so each bucket can be drawn in its
         // own colour.
-        for (int b = 0; b < 5; b++) d.Whiskers[b] = new List<Line>();
+        for (int b = 0; b < Palette.BucketCount; b++) d.Whiskers[b] = new List<Line>();
         double worst = -1;
         // Both bounds are checked so a status array and point list of different lengths never
         // index out of range.
@@ -120,7 +120,7 @@ public static class PreviewBuilder
             double H = 0.06 * d.Diagonal * System.Math.Max(0.01, disp.CombScale);
             d.CombHeight = H;
             int dens = System.Math.Max(1, System.Math.Min(10, disp.CombDensity));
-            // Density 6 gives the base step; each unit above halves the step by a factor of √2,
+            // Density 6 gives the base step; each unit above divides the step by √2,
             // e.g. density 10 gives a quarter of the base, density 1 about 5.7 times it.
             double step = System.Math.Max(res.EstimatedSpacing * inv, d.Diagonal * 1e-4) * System.Math.Pow(2, (6 - dens) / 2.0);
             double arcLen = 0;
@@ -146,10 +146,10 @@ public static class PreviewBuilder
                         double u = fs.Length * j / n;
                         var p = fs.PointAt(u);
                         var t = fs.TangentAt(u).Perp;
-                        // Hairs point toward the centre: left-turning arcs (positive curvature)
+                        // Hairs point away from the centre: left-turning arcs (positive curvature)
                         // flip the perpendicular, right-turning ones keep it.
-                        var inward = t * (k > 0 ? -1.0 : 1.0);
-                        var a = toDoc(p); var dirD = toDocDir(inward);
+                        var outward = t * (k > 0 ? -1.0 : 1.0);
+                        var a = toDoc(p); var dirD = toDocDir(outward);
                         var b = a + dirD * hk;
                         comb.Add(new Line(a, b));
                         env.Add(b);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Calrero.Core.Geometry;
 using Calrero.Core.Pipeline;
+using Rhino;
 using Rhino.Geometry;
 
 namespace Calrero;
@@ -16,19 +17,19 @@ public static class RhinoCurveBuilder
     public static List<Vec2> Project(IList<Point3d> points, Plane plane, double toMm, out double elevation)
     {
         int n = points.Count;
-        var x = new List<Vec2>(n);
+        var projected = new List<Vec2>(n);
         double drift = 0;
         for (int i = 0; i < n; i++)
         {
             plane.ClosestParameter(points[i], out double u, out double v);
-            x.Add(new Vec2(u * toMm, v * toMm));
+            projected.Add(new Vec2(u * toMm, v * toMm));
             // Signed distance along the plane normal; averaging it gives the elevation where
             // results are placed back.
             drift += (points[i] - plane.Origin) * plane.ZAxis;
         }
         // Empty input gives elevation 0 rather than dividing by zero.
         elevation = n > 0 ? drift / n : 0;
-        return x;
+        return projected;
     }
 
     public static Point3d ToDoc(Vec2 p, Plane plane, double toDoc, double elevation) => plane.PointAt(p.X * toDoc, p.Y * toDoc, elevation);
@@ -43,7 +44,7 @@ public static class RhinoCurveBuilder
         {
             // Degenerate lines shorter than this threshold return null; callers skip null
             // segments.
-            if (a.DistanceTo(b) < 2.3283064365386963e-10) return null;
+            if (a.DistanceTo(b) < RhinoMath.ZeroTolerance) return null;
             return new LineCurve(a, b);
         }
         // A negative sweep flips the arc plane normal so a positive parameter interval still runs
@@ -68,11 +69,11 @@ public static class RhinoCurveBuilder
         if (parts.Count == 1 && cv.Closed && cv.Segments[0].Kind == SegmentKind.Arc)
         {
             // the whole closed contour is one arc: a full circle
-            var ff = cv.Segments[0];
-            var zAxis = ff.Sweep >= 0 ? plane.ZAxis : -plane.ZAxis;
-            var pl = new Plane(plane.PointAt(ff.Center.X * toDoc, ff.Center.Y * toDoc, elevation), zAxis);
+            var arc = cv.Segments[0];
+            var zAxis = arc.Sweep >= 0 ? plane.ZAxis : -plane.ZAxis;
+            var pl = new Plane(plane.PointAt(arc.Center.X * toDoc, arc.Center.Y * toDoc, elevation), zAxis);
             // A full circle avoids an arc whose ends only nearly meet.
-            return new ArcCurve(new Circle(pl, ff.Radius * toDoc));
+            return new ArcCurve(new Circle(pl, arc.Radius * toDoc));
         }
         // Duplicates keep the returned contour separate from the segment curves the caller still
         // holds.

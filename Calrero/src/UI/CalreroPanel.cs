@@ -818,7 +818,7 @@ namespace Calrero.UI
             double p95 = Percentile(dev, 0.95);
             _lblSummary.Text = s.Summary()
                 + "\nRMS " + s.FormatLength(rms, 3) + ", 95th percentile " + s.FormatLength(p95, 3)
-                + ", " + dev.Length + " fitted points" + (res.WithinTolerance ? "." : ".")
+                + ", " + dev.Length + " fitted points."
                 + (ArcsAboveLineRadius(res) > 0 ? " " + ArcsAboveLineRadius(res) + " arc(s) above the line radius kept." : "")
                 + (AnyInflection(res) ? " Curvature sign change allowed on some contour." : "");
             _hist.SetData(dev, usedOptions.Tolerance, s.ToDoc, s.UnitName);
@@ -851,8 +851,7 @@ namespace Calrero.UI
             }
             _grid.DataStore = _rows;
 
-            List<string> report = new List<string>(s.ReportLines());
-            _txtMessages.Text = string.Join(Environment.NewLine, report);
+            _txtMessages.Text = string.Join(Environment.NewLine, s.ReportLines());
 
             int inCurve = res.Count(PointStatus.InCurve);
             int tooShort = res.Count(PointStatus.Unfitted);
